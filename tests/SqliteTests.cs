@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using SqlitePlugin;
+using Xunit;
+
+public class SqliteTests
+{
+	static Sqlite NewDatabase(bool autoOpenConnection = true)
+	{
+		return new Sqlite(Path.GetTempFileName(), autoOpenConnection);
+	}
+
+	[Fact]
+	public void RowsWrittenWithParametersComeBackAsArrays()
+	{
+		var db = NewDatabase();
+		db.ExecuteNonQuery("CREATE TABLE t (id INTEGER, name TEXT)");
+		db.ExecuteNonQuery("INSERT INTO t VALUES (@0, @1)", 1, "a");
+		db.ExecuteNonQuery("INSERT INTO t VALUES (@0, @1)", 2, "b");
+
+		var rows = db.ExecuteReader("SELECT id, name FROM t WHERE id >= @0 ORDER BY id", 1);
+		Assert.Equal(new[] { new object[] { 1L, "a" }, new object[] { 2L, "b" } }, rows);
+		Assert.Empty(db.ExecuteReader("SELECT id FROM t WHERE name = @0", "none"));
+		Assert.False(db.IsConnectionOpen);
+	}
+
+	[Fact]
+	public void ScalarReturnsComputedValue()
+	{
+		Assert.Equal(5L, NewDatabase().ExecuteScalar("SELECT @0 + @1", 2, 3));
+	}
+
+	[Fact]
+	public void FailedStatementThrowsAndLeavesConnectionClosed()
+	{
+		var db = NewDatabase();
+		Assert.ThrowsAny<Exception>(() => db.ExecuteNonQuery("INSERT INTO missing VALUES (1)"));
+		Assert.False(db.IsConnectionOpen);
+	}
+}
