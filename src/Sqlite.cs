@@ -244,6 +244,22 @@ namespace SqlitePlugin
 
 
 		/// <summary>
+		/// Opens the connection, for use when AutoOpenConnection is false.
+		/// </summary>
+		public void OpenConnection()
+		{
+			Open();
+		}
+
+		/// <summary>
+		/// Closes the connection opened by OpenConnection.
+		/// </summary>
+		public void CloseConnection()
+		{
+			Close();
+		}
+
+		/// <summary>
 		/// Opens the connection.
 		/// </summary>
 		void Open()

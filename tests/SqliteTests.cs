@@ -38,3 +38,23 @@ public class SqliteTests
 		Assert.False(db.IsConnectionOpen);
 	}
 }
+
+public class ManualConnectionTests
+{
+	[Fact]
+	public void StatementsRunOnOneConnectionBetweenOpenAndClose()
+	{
+		var db = new Sqlite(Path.GetTempFileName(), false);
+		var error = Assert.Throws<Exception>(() => db.ExecuteScalar("SELECT 1"));
+		Assert.StartsWith("Connection is not open", error.Message);
+
+		db.OpenConnection();
+		Assert.True(db.IsConnectionOpen);
+		db.ExecuteNonQuery("CREATE TEMP TABLE t (x INTEGER)");
+		db.ExecuteNonQuery("INSERT INTO t VALUES (@0)", 7);
+		Assert.Equal(7L, db.ExecuteScalar("SELECT x FROM t"));
+
+		db.CloseConnection();
+		Assert.False(db.IsConnectionOpen);
+	}
+}
