@@ -24,6 +24,11 @@ namespace SqlitePlugin
 		readonly Dictionary<long, SqliteTransaction> transactions;
 
 		/// <summary>
+		/// The handle given to the last transaction begun.
+		/// </summary>
+		long lastTransactionHandle;
+
+		/// <summary>
 		/// The sqlite connection.
 		/// </summary>
 		readonly SqliteConnection connection;
@@ -257,6 +262,37 @@ namespace SqlitePlugin
 		public void CloseConnection()
 		{
 			Close();
+		}
+
+		/// <summary>
+		/// Begins a transaction on the open connection.
+		/// </summary>
+		/// <returns>The handle to pass to the *OnTransaction methods.</returns>
+		public long BeginTransaction()
+		{
+			var transaction = connection.BeginTransaction();
+			transactions.Add(++lastTransactionHandle, transaction);
+			return lastTransactionHandle;
+		}
+
+		/// <summary>
+		/// Commits the transaction with the given handle, after which the handle no longer exists.
+		/// </summary>
+		/// <param name="transactionHandle">The handle of the transaction.</param>
+		public void CommitTransaction(long transactionHandle)
+		{
+			transactions[transactionHandle].Commit();
+			transactions.Remove(transactionHandle);
+		}
+
+		/// <summary>
+		/// Rolls back the transaction with the given handle, after which the handle no longer exists.
+		/// </summary>
+		/// <param name="transactionHandle">The handle of the transaction.</param>
+		public void RollbackTransaction(long transactionHandle)
+		{
+			transactions[transactionHandle].Rollback();
+			transactions.Remove(transactionHandle);
 		}
 
 		/// <summary>

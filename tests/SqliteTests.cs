@@ -58,3 +58,42 @@ public class ManualConnectionTests
 		Assert.False(db.IsConnectionOpen);
 	}
 }
+
+public class TransactionTests
+{
+	static Sqlite OpenWithTable()
+	{
+		var db = new Sqlite(Path.GetTempFileName(), false);
+		db.OpenConnection();
+		db.ExecuteNonQuery("CREATE TABLE t (x INTEGER)");
+		return db;
+	}
+
+	[Fact]
+	public void CommittedRowsStayAndHandleIsGone()
+	{
+		var db = OpenWithTable();
+		var neverBegun = Assert.Throws<Exception>(() => db.ExecuteNonQueryOnTransaction("INSERT INTO t VALUES (1)", 1));
+		Assert.Equal("Transaction with handle 1 does not exist", neverBegun.Message);
+
+		long handle = db.BeginTransaction();
+		db.ExecuteNonQueryOnTransaction("INSERT INTO t VALUES (@0)", handle, 1);
+		Assert.Equal(1L, db.ExecuteScalarOnTransaction("SELECT COUNT(*) FROM t", handle));
+		db.CommitTransaction(handle);
+		Assert.Single(db.ExecuteReader("SELECT x FROM t"));
+
+		var error = Assert.Throws<Exception>(() => db.ExecuteReaderOnTransaction("SELECT x FROM t", handle));
+		Assert.Equal("Transaction with handle " + handle + " does not exist", error.Message);
+	}
+
+	[Fact]
+	public void RolledBackRowsAreGone()
+	{
+		var db = OpenWithTable();
+		long handle = db.BeginTransaction();
+		db.ExecuteNonQueryOnTransaction("INSERT INTO t VALUES (@0)", handle, 1);
+		Assert.Single(db.ExecuteReaderOnTransaction("SELECT x FROM t", handle));
+		db.RollbackTransaction(handle);
+		Assert.Empty(db.ExecuteReader("SELECT x FROM t"));
+	}
+}
