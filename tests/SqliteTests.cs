@@ -5,9 +5,9 @@ using Xunit;
 
 public class SqliteTests
 {
-	static Sqlite NewDatabase(bool autoOpenConnection = true)
+	static Sqlite NewDatabase()
 	{
-		return new Sqlite(Path.GetTempFileName(), autoOpenConnection);
+		return new Sqlite(Path.GetTempFileName());
 	}
 
 	[Fact]
